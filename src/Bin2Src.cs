@@ -59,6 +59,10 @@ namespace NorleDex
                             }
                             isFileValid = true;
                         }
+                        else
+                        {
+                            sw.Write("0x" +sourceBytes[i].ToString("X"));
+                        }
                     }
                     else
                     {
