@@ -30,7 +30,7 @@ namespace NorleDex
                 sw.Write("#endif\n");
                 // Stays true only while every byte since the last 128-byte boundary, including the
                 // boundary byte, has been 0xFF.
-                bool isFileValid = true;
+                bool allBytesSinceBoundaryAreFF = true;
                 for (int i=0;i<sourceBytes.Length;i++)
                 {
                     if (i%32==0)
@@ -41,13 +41,13 @@ namespace NorleDex
                     {
                         if (sourceBytes[i]!=255)
                         {
-                            isFileValid = false;
+                            allBytesSinceBoundaryAreFF = false;
                         }
                         // Index 0 is never treated as a boundary, so the first check happens at
                         // 128, 256, and so on.
                         if (i%128==0 && i!=0)
                         {
-                            if (isFileValid)
+                            if (allBytesSinceBoundaryAreFF)
                             {
                                 // A run of 128 bytes that are all 0xFF is written with 0xFE at the
                                 // boundary.
@@ -57,7 +57,7 @@ namespace NorleDex
                             {
                                 sw.Write("0x" +sourceBytes[i].ToString("X"));
                             }
-                            isFileValid = true;
+                            allBytesSinceBoundaryAreFF = true;
                         }
                         else
                         {
