@@ -153,8 +153,8 @@ namespace NorleDex
                 bitmapBinaryData.Add((byte)0x00);
             }
             // 0x46 = 70, made of the 14-byte file header plus the 56-byte info header. Pixel data
-            // starts there, so offSet and dataSize must agree.
-            UInt32 dataSize = (UInt32)(bitmapBinaryData.Count + 0x46);
+            // starts there, so offSet and fileSize must agree.
+            UInt32 fileSize = (UInt32)(bitmapBinaryData.Count + 0x46);
             UInt16 bpp = 16;//Bits per pixel
             UInt32 offSet = 0x46;
             UInt32 sizeofHeader = 0x038;
@@ -168,7 +168,7 @@ namespace NorleDex
             using (MemoryStream ms = new MemoryStream())
             {
                 ms.Write(ConvertToUInt16ByteArray(FileType), 0, 2);// [MM] = 0X4D42 OR [Mm} = 0x424D
-                ms.Write(ConvertToUInt32ByteArray(dataSize), 0, 4);
+                ms.Write(ConvertToUInt32ByteArray(fileSize), 0, 4);
                 ms.Write(ConvertToUInt16ByteArray(Reserved1), 0, 2);// [ZZ] = 0
                 ms.Write(ConvertToUInt16ByteArray(Reserved2), 0, 2);// [ZZ] = 0
                 ms.Write(ConvertToUInt32ByteArray(offSet), 0, 4);
