@@ -141,7 +141,7 @@ namespace NorleDex
                         int singleByte;
                         for (singleByte=0;singleByte<dummyBytesToAddAtEachEnd;singleByte++)
                         {
-                            bitmapBinaryData.Add((byte)0x00);
+                            bitmapBinaryData.Add(0x00);
                         }
                     }
                 }
@@ -150,14 +150,14 @@ namespace NorleDex
             int dummyData;
             for (dummyData = 0; dummyData < dummyBytesToAddAtEachEnd ; dummyData++) 
             {
-                bitmapBinaryData.Add((byte)0x00);
+                bitmapBinaryData.Add(0x00);
             }
             // 0x46 = 70, made of the 14-byte file header plus the 56-byte info header. Pixel data
             // starts there, so offSet and fileSize must agree.
             UInt32 fileSize = (UInt32)(bitmapBinaryData.Count + 0x46);
             UInt16 bpp = 16;//Bits per pixel
             UInt32 offSet = 0x46;
-            UInt32 sizeofHeader = 0x038;
+            UInt32 sizeofHeader = 0x38;
             UInt32 bitmapSize = (UInt32)bitmapBinaryData.Count;
             UInt32 compression = 3;//V4 Only:Compression Value
             UInt32 redMask = 0xF800;//V4 Only
