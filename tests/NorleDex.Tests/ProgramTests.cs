@@ -7,8 +7,8 @@ using Xunit;
 namespace NorleDex.Tests
 {
     /// <summary>
-    /// Runs the three jobs through Program.Main on bitmaps made here. The tests stay in one class
-    /// so that xunit runs them one at a time while the console is redirected.
+    /// Runs each form of the program through Program.Main on bitmaps made here. The tests stay in
+    /// one class so that xunit runs them one at a time while the console is redirected.
     /// </summary>
     public class ProgramTests : IDisposable
     {
